@@ -1,0 +1,2 @@
+using UnityEngine;
+namespace VALBERA.Pinozen{public sealed class PinozenPspMarker:MonoBehaviour{}}

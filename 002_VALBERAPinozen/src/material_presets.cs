@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+namespace VALBERA.Pinozen
+{
+internal static class OrbitLayoutValidation
+{
+    internal static int ModelIndex(string id)
+    {
+        if (id == "psp")
+            return 0;
+        if (id == "monkey")
+            return 1;
+        if (id == "tung")
+            return 2;
+        throw new InvalidDataException("Unknown orbit accessory id: " + id);
+    }
+
+    private static void Require(bool value, string name)
+    {
+        if (!value)
+            throw new InvalidDataException("Orbit layout: " + name);
+    }
+
+    private static void Numbers(float[] values, int count, float limit, string name)
+    {
+        Require(values != null && values.Length == count, "invalid " + name + " dimensions");
+        foreach (float raw in values)
+        {
+            float number = raw;
+            Require(PspValidation.Finite(number) && Math.Abs(number) <= limit, "invalid " + name);
+        }
+    }
+
+    internal static void Validate(OrbitLayoutData data)
+    {
+        Require(data != null && data.schema == 1, "unsupported schema");
+        Numbers(data.centerOffset, 3, 20.0f, "center offset");
+        Numbers(data.canonicalForwardInHead, 3, 100.0f, "reference forward");
+        Numbers(data.canonicalUpInHead, 3, 100.0f, "reference up");
+        double forwardLength = 0.0;
+        double upLength = 0.0;
+        double dot = 0.0;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            forwardLength += data.canonicalForwardInHead[axis] * data.canonicalForwardInHead[axis];
+            upLength += data.canonicalUpInHead[axis] * data.canonicalUpInHead[axis];
+            dot += data.canonicalForwardInHead[axis] * data.canonicalUpInHead[axis];
+        }
+        // Requires both axes to be non-zero and nearly perpendicular, with a cosine under 0.01.
+        // For example, forward (0,0,1) and up (0,1,0) give dot 0 and pass.
+        Require(forwardLength > 0.00000001 && upLength > 0.00000001
+                && Math.Abs(dot) < 0.01 * Math.Sqrt(forwardLength * upLength), "invalid reference frame");
+        Require(PspValidation.Finite(data.degreesPerSecond) && Math.Abs(data.degreesPerSecond) <= 360.0f, "invalid orbit speed");
+        Require(PspValidation.Finite(data.bobAmplitude) && data.bobAmplitude >= 0.0f && data.bobAmplitude <= 1.0f, "invalid bob amplitude");
+        Require(data.props != null && data.props.Length == 3, "expected exactly three props");
+        HashSet<string> ids = new HashSet<string>();
+        foreach (OrbitPropLayout prop in data.props)
+        {
+            Require(prop != null, "missing prop");
+            // Called only for its throw on an unknown id. The index is not used here.
+            ModelIndex(prop.id);
+            // With exactly three props and three known ids, this makes each id appear once.
+            Require(ids.Add(prop.id), "duplicate prop id");
+            Numbers(prop.offset, 3, 20.0f, "prop offset");
+            Numbers(prop.rotation, 4, 1.01f, "prop rotation");
+            Numbers(prop.scale, 3, 100.0f, "prop scale");
+            double lengthSquared = 0.0;
+            foreach (float raw in prop.rotation)
+            {
+                float value = raw;
+                lengthSquared += value * value;
+            }
+            // A squared length within 0.01 of 1 counts as unit. The 1.01 per-component limit above
+            // already bounds each value.
+            Require(Math.Abs(lengthSquared - 1.0) < 0.01, "rotation must be a unit quaternion");
+            foreach (float raw in prop.scale)
+            {
+                float value = raw;
+                // Zero, near-zero or negative scale is rejected, so a mirrored prop fails
+                // validation.
+                Require(value > 0.00001, "prop scale must be positive; mirrored geometry must be baked by exporter");
+            }
+        }
+    }
+}
+
+internal sealed class OriginalEyeOverlays
+{
+    private sealed class HiddenRenderer
+    {
+        internal Renderer Renderer;
+        internal bool WasForcedOff;
+    }
+    // Floaters carry a face material on three separate renderers. The game animator
+    // selects those renderers independently. Forcing all three hides whichever mesh
+    // animation selects next, producing a sightless classic floater.
+    private readonly Dictionary<int, HiddenRenderer> hidden = new Dictionary<int, HiddenRenderer>();
+
+    internal void Hide(Renderer[] verifiedFloaterRenderers, Action<string> diagnostic)
+    {
+        foreach (Renderer candidate in verifiedFloaterRenderers)
+        {
+            if (candidate == null)
+                continue;
+            string expectedMesh;
+            switch (candidate.name)
+            {
+                case "Face Idle": expectedMesh = "Floater Face Idle"; break;
+                case "Face Attack": expectedMesh = "Floater Face Attack"; break;
+                case "Face Stun": expectedMesh = "Floater Face Stun"; break;
+                default: continue;
+            }
+            Mesh mesh = PspAssets.HandMesh(candidate);
+            if (mesh == null || mesh.name != expectedMesh)
+                continue;
+            int identity = candidate.GetInstanceID();
+            // The original flag is recorded only on first sight, so a repeated Hide cannot
+            // overwrite it with the true value this class set.
+            if (!hidden.ContainsKey(identity))
+            {
+                hidden.Add(identity, new HiddenRenderer
+                {
+                    Renderer = candidate,
+                    WasForcedOff = candidate.forceRenderingOff
+                });
+                candidate.forceRenderingOff = true;
+                diagnostic(EnemyScopeDiscovery.Path(candidate.transform) + "; mesh="
+                    + mesh.name + "; forceRenderingOff=" + candidate.forceRenderingOff);
+            }
+        }
+        Enforce();
+    }
+
+    internal void Enforce()
+    {
+        List<int> missing = null;
+        foreach (KeyValuePair<int, HiddenRenderer> item in hidden)
+        {
+            // A destroyed Unity renderer compares equal to null, so its entry is dropped instead
+            // of touched.
+            if (item.Value.Renderer == null)
+            {
+                if (missing == null)
+                    missing = new List<int>();
+                missing.Add(item.Key);
+            }
+            else
+            {
+                // Re-forced on every call, so any change to the flag made elsewhere since the last
+                // call is overwritten.
+                item.Value.Renderer.forceRenderingOff = true;
+            }
+        }
+        // Entries are removed after the loop because removing from a Dictionary while enumerating
+        // it throws.
+        if (missing != null)
+            foreach (int identity in missing)
+                hidden.Remove(identity);
+    }
+
+    internal void Restore()
+    {
+        foreach (HiddenRenderer item in hidden.Values)
+            if (item.Renderer != null)
+                item.Renderer.forceRenderingOff = item.WasForcedOff;
+        // Cleared so a later Hide records fresh original states.
+        hidden.Clear();
+    }
+}
+
+}
