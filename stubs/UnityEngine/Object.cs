@@ -204,6 +204,7 @@ namespace UnityEngine
     {
         internal static readonly List<Object> PendingDestroy = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
 
         public static void RunFrame(float deltaTime)
         {
@@ -233,9 +234,15 @@ namespace UnityEngine
         static void Broadcast(string message)
         {
             var running = Object.Live.OfType<MonoBehaviour>().Where(b => b.running)
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0)
+                .OrderBy(b => Order(b.GetType()))
                 .ThenBy(b => b.GetInstanceID()).ToArray();
             foreach (MonoBehaviour b in running) if (b.running) Send(b, message);
+        }
+
+        static int Order(Type type)
+        {
+            if (!orders.TryGetValue(type, out int order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
         }
 
         static void Send(Behaviour b, string message)

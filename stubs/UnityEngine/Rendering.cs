@@ -17,7 +17,7 @@ namespace UnityEngine
     {
         Vector3[] vertexArray = new Vector3[0];
         readonly List<int[]> subMeshes = new List<int[]> { new int[0] };
-        readonly List<(string name, Vector3[] deltas)> blendShapes = new List<(string, Vector3[])>();
+        readonly List<string> blendShapes = new List<string>();
 
         public Vector3[] vertices { get { return (Vector3[])vertexArray.Clone(); } set { vertexArray = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get; set; }
@@ -66,10 +66,10 @@ namespace UnityEngine
             if (GetBlendShapeIndex(shapeName) >= 0) throw new ArgumentException("Blend shape '" + shapeName + "' already exists.");
             if (deltaVertices == null || deltaVertices.Length != vertexCount || (deltaNormals != null && deltaNormals.Length != vertexCount))
                 throw new ArgumentException("Blend shape '" + shapeName + "' deltas must hold one value per vertex.");
-            blendShapes.Add((shapeName, (Vector3[])deltaVertices.Clone()));
+            blendShapes.Add(shapeName);
         }
 
-        public int GetBlendShapeIndex(string blendShapeName) { return blendShapes.FindIndex(s => s.name == blendShapeName); }
+        public int GetBlendShapeIndex(string blendShapeName) { return blendShapes.IndexOf(blendShapeName); }
     }
 
     public class Renderer : Component
