@@ -87,6 +87,34 @@ namespace Tests
         }
 
         [Fact]
+        public void HeadAtlasFoundOnARetryTakesTheHeadFromItsOriginalMaterial()
+        {
+            IDisposable missing = World.Swap("Pinozen_Head_BaseColor.png", null);
+            World w = null;
+            try
+            {
+                w = new World();
+                Mentalist m = Mentalist.Build(Vector3.zero);
+                w.Run(0.1f);
+                Assert.Equal("Enemy Floater Head [Pinozen texture]", m.Head.sharedMaterial.name);
+                missing.Dispose();
+                missing = null;
+                w.Run(10.5f);
+                Assert.Equal("Pinozen Modeled Head", m.Head.GetComponent<MeshFilter>().sharedMesh.name);
+                m.HeadSkin.SetFloat("_ColorOverlayAmount", 1f);
+                w.Run(0.02f);
+                Assert.Equal(Color.red, m.Head.sharedMaterial.GetColor("_EmissionColor"));
+                Setting(w, "Appearance", "UseModeledHead", true).Value = false;
+                w.Run(0.1f);
+                Assert.Equal("Enemy Floater Head [Pinozen texture]", m.Head.sharedMaterial.name);
+                Object.Destroy(w.Game.Pinozen);
+                w.Run(0.02f);
+                Assert.Same(m.HeadSkin, m.Head.sharedMaterial);
+            }
+            finally { missing?.Dispose(); w?.Dispose(); }
+        }
+
+        [Fact]
         public void HalloweenAccessoriesAndFaceOverlaysStayHidden()
         {
             using var w = new World();

@@ -182,9 +182,9 @@ namespace VALBERA.Pinozen
             }
 
             bool modeledHeadRequested = enabledConfig.Value && useModeledHead.Value;
-            // Toggling the head, through either switch, restores both head and skin bindings and
-            // forces an immediate rescan. This keeps the head path and the texture-only path from
-            // owning the same renderer.
+            // Toggling the head, through either switch, or loading it on a retry restores both head
+            // and skin bindings and forces an immediate rescan. This keeps the head path and the
+            // texture-only path from owning the same renderer.
             if (previousHeadEnabled != modeledHeadRequested)
             {
                 modeledHead.RestoreAll();
@@ -719,6 +719,9 @@ namespace VALBERA.Pinozen
             {
                 modeledHead.Load(folder);
                 previousHeadError = null;
+                // A head that loads on a retry is handed over like a toggle, so the skin path
+                // lets go of the head renderer before the modeled head takes it.
+                previousHeadEnabled = null;
                 diagnosis.Write("HEAD_DATA_LOADED", "Blender mesh and 2048px head atlas validated.", null);
                 Logger.LogInfo("Loaded Blender-modeled Pinozen head and face atlas.");
             }
