@@ -64,20 +64,20 @@ namespace HeadmanPortrait
             foreach (EnemyHeadController head in parent.GetComponentsInChildren<EnemyHeadController>(true))
             {
                 Component owner = head.GetComponentInParent<EnemyParent>();
-                if ((Object)owner != (Object)parent) { continue; }
+                if (owner != parent) { continue; }
                 Component enemy = head.GetComponentInParent<Enemy>();
-                if ((Object)enemy == (Object)null || !enemy.transform.IsChildOf(parent.transform) || (Object)enemy.GetComponentInParent<EnemyParent>() != (Object)parent) { continue; }
+                if (enemy == null || !enemy.transform.IsChildOf(parent.transform) || enemy.GetComponentInParent<EnemyParent>() != parent) { continue; }
                 // A missing field or null link is tolerated; only a link to a different object
                 // rejects this head.
                 FieldInfo headEnemy = Field(typeof(EnemyHeadController), "Enemy");
                 Component linkedEnemy = headEnemy == null ? null : headEnemy.GetValue(head) as Component;
-                if ((Object)linkedEnemy != (Object)null && (Object)linkedEnemy != (Object)enemy) { continue; }
+                if (linkedEnemy != null && linkedEnemy != enemy) { continue; }
                 FieldInfo enemyParent = Field(enemy.GetType(), "EnemyParent");
                 Component linkedParent = enemyParent == null ? null : enemyParent.GetValue(enemy) as Component;
-                if ((Object)linkedParent != (Object)null && (Object)linkedParent != (Object)parent) { continue; }
+                if (linkedParent != null && linkedParent != parent) { continue; }
                 FieldInfo parentEnemy = Field(parentType, "Enemy");
                 Component parentLinkedEnemy = parentEnemy == null ? null : parentEnemy.GetValue(parent) as Component;
-                if ((Object)parentLinkedEnemy != (Object)null && (Object)parentLinkedEnemy != (Object)enemy) { continue; }
+                if (parentLinkedEnemy != null && parentLinkedEnemy != enemy) { continue; }
                 return true;
             }
             return false;
@@ -91,7 +91,7 @@ namespace HeadmanPortrait
         {
             foreach (Binding binding in bindings.Values)
             {
-                if (!binding.Actor && (Object)binding.Parent != (Object)null && DisplayNamePolicy.SamePrefab(actor.name, binding.TechnicalName)) { return binding; }
+                if (!binding.Actor && binding.Parent != null && DisplayNamePolicy.SamePrefab(actor.name, binding.TechnicalName)) { return binding; }
             }
             return null;
         }
@@ -148,7 +148,7 @@ namespace HeadmanPortrait
             List<int> stale = new List<int>();
             foreach (KeyValuePair<int, Binding> pair in bindings)
             {
-                if ((Object)pair.Value.Parent == (Object)null) { stale.Add(pair.Key); }
+                if (pair.Value.Parent == null) { stale.Add(pair.Key); }
             }
             foreach (int id in stale) { bindings.Remove(id); }
             // FindObjectsOfTypeAll also returns prefab assets; those have no valid scene, which is
@@ -158,12 +158,12 @@ namespace HeadmanPortrait
             foreach (Object item in found)
             {
                 Component parent = item as Component;
-                if ((Object)parent != (Object)null && !parent.gameObject.scene.IsValid()) { Bind(parent, false, log); }
+                if (parent != null && !parent.gameObject.scene.IsValid()) { Bind(parent, false, log); }
             }
             foreach (Object item in found)
             {
                 Component parent = item as Component;
-                if ((Object)parent != (Object)null && parent.gameObject.scene.IsValid()) { Bind(parent, true, log); }
+                if (parent != null && parent.gameObject.scene.IsValid()) { Bind(parent, true, log); }
             }
         }
 
@@ -175,7 +175,7 @@ namespace HeadmanPortrait
             foreach (Object item in Resources.FindObjectsOfTypeAll(parentType))
             {
                 Component parent = item as Component;
-                if ((Object)parent == (Object)null) { continue; }
+                if (parent == null) { continue; }
                 // Actors bound by no one but showing the target name, e.g. spawned from a renamed
                 // prefab after Apply, get the stock name from the prefab binding. This needs the
                 // bindings, so it runs before they are cleared.
@@ -191,7 +191,7 @@ namespace HeadmanPortrait
             foreach (Binding binding in bindings.Values)
             {
                 // Owns skips values changed since binding, so names set by others survive.
-                if ((Object)binding.Parent != (Object)null && DisplayNamePolicy.Owns(nameField.GetValue(binding.Parent) as string, localizedField.GetValue(binding.Parent), binding.Actor))
+                if (binding.Parent != null && DisplayNamePolicy.Owns(nameField.GetValue(binding.Parent) as string, localizedField.GetValue(binding.Parent), binding.Actor))
                 {
                     nameField.SetValue(binding.Parent, binding.OriginalName);
                     if (binding.Actor) { localizedField.SetValue(binding.Parent, binding.OriginalLocalized); }

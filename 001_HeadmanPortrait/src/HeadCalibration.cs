@@ -40,7 +40,7 @@ namespace HeadmanPortrait
             foreach (float[] values in boundsArrays)
             {
                 if (values == null || values.Length != 3) { throw new InvalidDataException("Invalid stock bounds."); }
-                foreach (float value in values) { double number = value; if (!HeadValidation.Finite((float)number)) { throw new InvalidDataException("Invalid stock coordinate."); } }
+                foreach (float value in values) { if (!HeadValidation.Finite(value)) { throw new InvalidDataException("Invalid stock coordinate."); } }
             }
             if (!HeadValidation.Finite(nativeScale) || nativeScale <= 0f || nativeScale > 10f) { throw new InvalidDataException("Invalid stock scale."); }
             HeadFit fit = new HeadFit { Center = new float[3] };

@@ -56,7 +56,7 @@ namespace VALBERA.Pinozen
                     // A vertex may sit up to one reference extent outside the bounds on each side.
                     // For example, min 0 and max 2 accept values strictly between -2 and 4.
                     Require(mesh.vertices[v * 3 + a] > min - (max - min) && mesh.vertices[v * 3 + a] < max + (max - min), "vertex outside safe calibrated extent.");
-                    unit += (double)mesh.normals[v * 3 + a] * (double)mesh.normals[v * 3 + a];
+                    unit += (double)mesh.normals[v * 3 + a] * mesh.normals[v * 3 + a];
                 }
                 // The squared length must be in (0.9, 1.1), which means a length of roughly 0.949
                 // to 1.049.

@@ -106,7 +106,7 @@ namespace VALBERA.Pinozen
             // Falls back to Unlit/Texture when Standard is missing or unsupported.
             Shader shader = Shader.Find("Standard"); if (shader == null || !shader.isSupported) shader = Shader.Find("Unlit/Texture");
             if (shader == null || !shader.isSupported) throw new InvalidDataException("No supported textured face shader is available.");
-            Bounds oldBounds = f.sharedMesh.bounds, target = oldBounds;
+            Bounds oldBounds = f.sharedMesh.bounds;
             Vector3 oldMin = V(data.referenceBounds.min), oldMax = V(data.referenceBounds.max), oldSize = oldMax - oldMin;
             // Uniform scale is the ratio of bounding-box diagonals. For example, a live diagonal
             // of 0.5 against a reference diagonal of 2 gives 0.25.
@@ -123,7 +123,7 @@ namespace VALBERA.Pinozen
                 // The reference center maps onto the live bounds center, and vertices are scaled
                 // uniformly about it. Normals are copied unchanged because uniform scaling keeps
                 // their directions.
-                for (int i = 0; i < n; i++) { vv[i] = target.center + (new Vector3(d.vertices[i * 3], d.vertices[i * 3 + 1], d.vertices[i * 3 + 2]) - referenceCenter) * scale; nn[i] = new Vector3(d.normals[i * 3], d.normals[i * 3 + 1], d.normals[i * 3 + 2]); uv[i] = new Vector2(d.uv[i * 2], d.uv[i * 2 + 1]); }
+                for (int i = 0; i < n; i++) { vv[i] = oldBounds.center + (new Vector3(d.vertices[i * 3], d.vertices[i * 3 + 1], d.vertices[i * 3 + 2]) - referenceCenter) * scale; nn[i] = new Vector3(d.normals[i * 3], d.normals[i * 3 + 1], d.normals[i * 3 + 2]); uv[i] = new Vector2(d.uv[i * 2], d.uv[i * 2 + 1]); }
                 // Triangles are set after vertices so every index is already in range.
                 // UploadMeshData(true) drops the CPU copy, so the mesh is no longer readable
                 // afterwards.

@@ -26,9 +26,8 @@ internal static class OrbitLayoutValidation
     private static void Numbers(float[] values, int count, float limit, string name)
     {
         Require(values != null && values.Length == count, "invalid " + name + " dimensions");
-        foreach (float raw in values)
+        foreach (float number in values)
         {
-            float number = raw;
             Require(PspValidation.Finite(number) && Math.Abs(number) <= limit, "invalid " + name);
         }
     }
@@ -67,17 +66,15 @@ internal static class OrbitLayoutValidation
             Numbers(prop.rotation, 4, 1.01f, "prop rotation");
             Numbers(prop.scale, 3, 100.0f, "prop scale");
             double lengthSquared = 0.0;
-            foreach (float raw in prop.rotation)
+            foreach (float value in prop.rotation)
             {
-                float value = raw;
                 lengthSquared += value * value;
             }
             // A squared length within 0.01 of 1 counts as unit. The 1.01 per-component limit above
             // already bounds each value.
             Require(Math.Abs(lengthSquared - 1.0) < 0.01, "rotation must be a unit quaternion");
-            foreach (float raw in prop.scale)
+            foreach (float value in prop.scale)
             {
-                float value = raw;
                 // Zero, near-zero or negative scale is rejected, so a mirrored prop fails
                 // validation.
                 Require(value > 0.00001, "prop scale must be positive; mirrored geometry must be baked by exporter");

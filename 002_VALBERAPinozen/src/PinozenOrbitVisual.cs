@@ -62,7 +62,7 @@ namespace VALBERA.Pinozen
             // and measured from the body bounds center.
             root.transform.position = body.bounds.center + heading * ((V(layout.centerOffset) + Vector3.up * extraHeight) * live);
             root.transform.rotation = heading;
-            double seconds = Time.time - started, ang = OrbitGeometry.Angle(seconds, (float)(layout.degreesPerSecond * speedMultiplier));
+            double seconds = Time.time - started, ang = OrbitGeometry.Angle(seconds, layout.degreesPerSecond * speedMultiplier);
             Quaternion spin = Quaternion.AngleAxis((float)ang, Vector3.up);
             for (int i = 0; i < props.Length; i++)
             {
