@@ -242,7 +242,7 @@ namespace HeadmanPortrait
             if (!HeadValidation.Finite(phase) || !HeadValidation.Finite(secondaryPhase) || !HeadValidation.Finite(frequency) || !HeadValidation.Finite(amplitude) || !HeadValidation.Finite(scale) || frequency < 0f || amplitude < 0f || scale <= 0.001f) return 0f;
             double springPerMass = SpringPerMassAtUnitScale / scale;
             // Matches Configure's damper divided by mass plus BodyDamping.
-            double dampingPerMass = 0.9f * Math.Sqrt(springPerMass) + 0.15f;
+            double dampingPerMass = 0.9f * Math.Sqrt(springPerMass) + BodyDamping;
             double angularFrequency = 2.0 * Math.PI * Math.Min(3.5f, frequency);
             double primary = HarmonicForce(phase, angularFrequency, amplitude * 0.88, springPerMass, dampingPerMass);
             double secondary = HarmonicForce(secondaryPhase, angularFrequency * 1.73, amplitude * 0.12, springPerMass, dampingPerMass);

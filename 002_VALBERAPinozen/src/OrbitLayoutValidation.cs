@@ -53,7 +53,7 @@ internal static class OrbitLayoutValidation
                 && Math.Abs(dot) < 0.01 * Math.Sqrt(forwardLength * upLength), "invalid reference frame");
         Require(PspValidation.Finite(data.degreesPerSecond) && Math.Abs(data.degreesPerSecond) <= 360.0f, "invalid orbit speed");
         Require(PspValidation.Finite(data.bobAmplitude) && data.bobAmplitude >= 0.0f && data.bobAmplitude <= 1.0f, "invalid bob amplitude");
-        Require(data.props != null && data.props.Length == 3, "expected exactly three props");
+        Require(data.props != null && data.props.Length == OrbitGeometry.PropCount, "expected exactly three props");
         HashSet<string> ids = new HashSet<string>();
         foreach (OrbitPropLayout prop in data.props)
         {
