@@ -57,12 +57,12 @@ namespace HeadmanPortrait
                 if (!copies.TryGetValue(material, out var copy))
                 {
                     copy = new Material(material); copy.name = material.name + " [native flash]";
-                    var base_ = copy.GetColor(BaseColor);
+                    var color = copy.GetColor(BaseColor);
                     // With emission off, the old emission was invisible, so black is kept as the
                     // resting value. The keyword is then turned on so the overlay can show through
                     // emission.
-                    var stateful = copy.IsKeywordEnabled("_EMISSION") ? copy.GetColor(EmissionColor) : Color.black;
-                    surfaces.Add(new Surface { Material = copy, Color = base_, Emission = stateful });
+                    var emission = copy.IsKeywordEnabled("_EMISSION") ? copy.GetColor(EmissionColor) : Color.black;
+                    surfaces.Add(new Surface { Material = copy, Color = color, Emission = emission });
                     copy.EnableKeyword("_EMISSION"); copies.Add(material, copy);
                 }
                 replacement[i] = copy;

@@ -122,8 +122,8 @@ namespace HeadmanPortrait
             anchor.MovePosition(target);
             // Wind is driven by how far the head origin moved since the last step. It pushes along
             // head.right, so the flutter shows mostly in the left/right flex shapes.
-            float speed = flutter.Step(Vector3.Distance(head.position, previousOrigin), scale, Time.fixedDeltaTime, data.maxOffset);
-            tip.AddForce(head.right * speed, ForceMode.Acceleration);
+            float wind = flutter.Step(Vector3.Distance(head.position, previousOrigin), scale, Time.fixedDeltaTime, data.maxOffset);
+            tip.AddForce(head.right * wind, ForceMode.Acceleration);
             // These must be stored after use, because the next step measures motion against them.
             previousOrigin = head.position; previousTarget = target; previousScale = scale; previousRotation = head.rotation;
         }

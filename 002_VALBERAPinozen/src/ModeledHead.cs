@@ -70,7 +70,7 @@ namespace VALBERA.Pinozen
         {
             Binding b;
             if (bindings.TryGetValue(renderer.GetInstanceID(), out b) && b.OriginalMesh != null) return b.OriginalMesh.bounds;
-            Mesh m = PspAssets.HandMesh(renderer);
+            Mesh m = PspAssets.RendererMesh(renderer);
             if (m == null || m.name != "Floater Head") throw new InvalidDataException("Original head calibration mesh unavailable.");
             return m.bounds;
         }
@@ -107,27 +107,27 @@ namespace VALBERA.Pinozen
             Shader shader = Shader.Find("Standard"); if (shader == null || !shader.isSupported) shader = Shader.Find("Unlit/Texture");
             if (shader == null || !shader.isSupported) throw new InvalidDataException("No supported textured face shader is available.");
             Bounds oldBounds = f.sharedMesh.bounds;
-            Vector3 oldMin = V(data.referenceBounds.min), oldMax = V(data.referenceBounds.max), oldSize = oldMax - oldMin;
+            Vector3 referenceMin = V(data.referenceBounds.min), referenceMax = V(data.referenceBounds.max), referenceSize = referenceMax - referenceMin;
             // Uniform scale is the ratio of bounding-box diagonals. For example, a live diagonal
             // of 0.5 against a reference diagonal of 2 gives 0.25.
-            float scale = oldBounds.size.magnitude / oldSize.magnitude;
+            float scale = oldBounds.size.magnitude / referenceSize.magnitude;
             if (!PspValidation.Finite(scale) || scale < 1e-5f || scale > 100000f) throw new InvalidDataException("Invalid head scale calibration.");
             // After uniform scaling, every axis must match within 5%. This rejects swapped axes or
             // uneven stretching.
-            for (int i = 0; i < 3; i++) if (Mathf.Abs(oldBounds.size[i] / (oldSize[i] * scale) - 1f) > .05f) throw new InvalidDataException("Head axes/bounds differ from the Blender reference; replacement skipped.");
+            for (int i = 0; i < 3; i++) if (Mathf.Abs(oldBounds.size[i] / (referenceSize[i] * scale) - 1f) > .05f) throw new InvalidDataException("Head axes/bounds differ from the Blender reference; replacement skipped.");
             Mesh m = null; Material replacementMaterial = null;
             try
             {
                 PspMeshData d = data.mesh; int n = d.vertices.Length / 3; m = new Mesh(); m.name = "Pinozen Modeled Head";
-                var vv = new Vector3[n]; var nn = new Vector3[n]; var uv = new Vector2[n]; Vector3 referenceCenter = (oldMin + oldMax) * 0.5f;
+                var vertices = new Vector3[n]; var normals = new Vector3[n]; var uv = new Vector2[n]; Vector3 referenceCenter = (referenceMin + referenceMax) * 0.5f;
                 // The reference center maps onto the live bounds center, and vertices are scaled
                 // uniformly about it. Normals are copied unchanged because uniform scaling keeps
                 // their directions.
-                for (int i = 0; i < n; i++) { vv[i] = oldBounds.center + (new Vector3(d.vertices[i * 3], d.vertices[i * 3 + 1], d.vertices[i * 3 + 2]) - referenceCenter) * scale; nn[i] = new Vector3(d.normals[i * 3], d.normals[i * 3 + 1], d.normals[i * 3 + 2]); uv[i] = new Vector2(d.uv[i * 2], d.uv[i * 2 + 1]); }
+                for (int i = 0; i < n; i++) { vertices[i] = oldBounds.center + (new Vector3(d.vertices[i * 3], d.vertices[i * 3 + 1], d.vertices[i * 3 + 2]) - referenceCenter) * scale; normals[i] = new Vector3(d.normals[i * 3], d.normals[i * 3 + 1], d.normals[i * 3 + 2]); uv[i] = new Vector2(d.uv[i * 2], d.uv[i * 2 + 1]); }
                 // Triangles are set after vertices so every index is already in range.
                 // UploadMeshData(true) drops the CPU copy, so the mesh is no longer readable
                 // afterwards.
-                m.vertices = vv; m.normals = nn; m.uv = uv; m.triangles = d.triangles; m.RecalculateBounds(); m.RecalculateTangents(); m.UploadMeshData(true);
+                m.vertices = vertices; m.normals = normals; m.uv = uv; m.triangles = d.triangles; m.RecalculateBounds(); m.RecalculateTangents(); m.UploadMeshData(true);
                 replacementMaterial = new Material(shader); replacementMaterial.name = "Pinozen modeled face";
                 replacementMaterial.SetTexture("_MainTex", texture); replacementMaterial.SetTextureScale("_MainTex", Vector2.one); replacementMaterial.SetTextureOffset("_MainTex", Vector2.zero);
                 if (replacementMaterial.HasProperty("_Color")) replacementMaterial.SetColor("_Color", Color.white);

@@ -29,7 +29,7 @@ internal sealed class OriginalEyeOverlays
                 case "Face Stun": expectedMesh = "Floater Face Stun"; break;
                 default: continue;
             }
-            Mesh mesh = PspAssets.HandMesh(candidate);
+            Mesh mesh = PspAssets.RendererMesh(candidate);
             if (mesh == null || mesh.name != expectedMesh)
                 continue;
             int identity = candidate.GetInstanceID();

@@ -90,7 +90,7 @@ namespace VALBERA.Pinozen
  /// Uses the skinned renderer's shared mesh, otherwise the MeshFilter's mesh, and returns null when
  /// neither exists.
  /// </summary>
- internal static Mesh HandMesh(Renderer renderer){SkinnedMeshRenderer skinned=renderer as SkinnedMeshRenderer;if(skinned!=null){return skinned.sharedMesh;}MeshFilter filter=renderer.GetComponent<MeshFilter>();return filter==null?null:filter.sharedMesh;}
+ internal static Mesh RendererMesh(Renderer renderer){SkinnedMeshRenderer skinned=renderer as SkinnedMeshRenderer;if(skinned!=null){return skinned.sharedMesh;}MeshFilter filter=renderer.GetComponent<MeshFilter>();return filter==null?null:filter.sharedMesh;}
  /// <summary>
  /// Keeps only letters and digits, lower-cased invariantly: "Hand_R 01" becomes "handr01". Null
  /// gives an empty string.
